@@ -5,7 +5,6 @@ using FenriRio.UniversalFileAssociation;
 using FenriRio.UniversalFileAssociation.Data;
 using TMPro;
 using System.IO;
-using SimpleFileBrowser;
 using NorvaDor.API;
 using Newtonsoft.Json;
 using NorvaDor.Utilities;

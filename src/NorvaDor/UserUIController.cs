@@ -6,7 +6,6 @@ using TMPro;
 using UnityEngine.UI;
 using UnityEngine.Networking;
 using NorvaDor.Utilities;
-using optional;
 using UnityEngine.EventSystems;
 
 namespace NorvaDor {

@@ -1,0 +1,9 @@
+namespace NorvaDor.API
+{
+    /// <summary>
+    /// A user as the server sends it; named by the ResponseFunctionUser(s) callbacks.
+    /// </summary>
+    public class User
+    {
+    }
+}
