@@ -325,6 +325,8 @@ public class FileManager : MonoBehaviour
         fields.Add("fichier", @fileInfo.tempFilePath);
         
         fields.Add("simulate_PUT", "1");
+        // The write time of the bytes being sent, so that a save during the upload is sent next.
+        DateTime sentWriteTime = File.GetLastWriteTime(@fileInfo.tempFilePath);
         yield return StartCoroutine(
             Rest.Post(
                 "file/dunefs/" + fileInfo.fileId, 
@@ -333,7 +335,7 @@ public class FileManager : MonoBehaviour
                     Debug.Log(json);
                     // The baseline moves only on success, so after a failed upload the next frame
                     // still sees a change and sends again.
-                    fileInfo.lastWriteTime = File.GetLastWriteTime(@fileInfo.tempFilePath);
+                    fileInfo.lastWriteTime = sentWriteTime;
                     loading.SetActive(false);
                     if (closingProgram) {
                         if (fileInfo.filePath != null && fileInfo.filePath.Length > 0) {

@@ -1,0 +1,260 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using FenriRio.UniversalFileAssociation;
+using NorvaDor;
+using NorvaDor.API;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Xunit;
+
+/// <summary>The program joined as the example joins it, against the REST server stand-in.</summary>
+public class ProgramTests : Harness
+{
+    const string Mail = "jean.dupont@example.com";
+    GameObject app;
+
+    GameObject Find(string name) => Window.Find(app, name);
+    TMP_InputField Field(string name) => Find(name).GetComponent<TMP_InputField>();
+    UserUIController Ui => app.GetComponent<UserUIController>();
+    FileManager Files => app.GetComponent<FileManager>();
+
+    /// <summary>A new .dune file of that crypt and database, with some bytes.</summary>
+    static string Dune(string crypt, string database = "demo")
+    {
+        string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, crypt + "." + database + ".dune");
+        File.WriteAllText(path, "first text");
+        return path;
+    }
+
+    /// <summary>Starts the program as its host does, on that file.</summary>
+    string Open(string path)
+    {
+        app = Window.Build();
+        Player.Load(typeof(FileManager).Assembly);
+        app.SetActive(true);
+        FileAssociationManager.Instance.Activate(path);
+        return path;
+    }
+
+    void SignIn(string password = "secret")
+    {
+        Field("Mail").text = Mail;
+        Field("Password").text = password;
+        Input.Press(KeyCode.Return);
+        Until(() => Find("FileManagerForm").activeSelf || Find("ConnexionFailed").GetComponent<TMP_Text>().enabled);
+    }
+
+    /// <summary>A sign-in elsewhere: the server gives a new token, and the earlier one stops working.</summary>
+    static void SignInElsewhere()
+    {
+        var fields = new Dictionary<string, object> { { "database", "demo" }, { "user_email", Mail }, { "password", "secret" } };
+        Run(Rest.Post("user/authentification", json => { }, Assert.Fail, fields, ""));
+    }
+
+    string Copy => Path.Combine(Application.temporaryCachePath, "rapport.txt");
+
+    [Fact]
+    public void SigningInShowsTheGreetingAndSavesTheToken()
+    {
+        Open(Dune("f3a9c1"));
+        SignIn("wrong");
+        Assert.True(Find("ConnexionForm").activeSelf);
+        Assert.True(Find("ConnexionFailed").GetComponent<TMP_Text>().enabled);
+        Assert.False(PlayerPrefs.HasKey("user_api_tokendemo"));
+
+        Field("Password").text = "secret";
+        Ui.Authentification();
+        Until(() => Find("FileManagerForm").activeSelf);
+        Assert.False(Find("ConnexionForm").activeSelf);
+        Assert.Equal("Bonjour Jean DUPONT, vous éditez les fichiers suivants :", Field("UserName").text);
+        Assert.Equal(Mail, PlayerPrefs.GetString("user_emaildemo"));
+        Assert.Equal(app.GetComponent<UserController>().authentification.user_api_token, PlayerPrefs.GetString("user_api_tokendemo"));
+    }
+
+    [Fact]
+    public void ASavedTokenSignsInUntilTheUserSignsInElsewhere()
+    {
+        Open(Dune("f3a9c1"));
+        SignIn();
+        Player.Reset();
+        Open(Dune("f3a9c1"));
+        Until(() => Find("FileManagerForm").activeSelf);
+
+        SignInElsewhere();
+        Player.Reset();
+        Open(Dune("f3a9c1"));
+        Until(() => Output.ToString().Contains("\"401\""));
+        Frames(2);
+        Assert.True(Find("ConnexionForm").activeSelf && !Find("FileManagerForm").activeSelf);
+        Assert.Equal(Mail, Field("Mail").text);
+    }
+
+    [Fact]
+    public void DisconnectForgetsTheSignInAndStopsTheLoops()
+    {
+        Open(Dune("f3a9c1"));
+        SignIn();
+        Until(() => File.Exists(Copy) && File.ReadAllText(Copy) == "first text");
+        Ui.Disconnect();
+        Assert.True(Find("ConnexionForm").activeSelf && !Find("FileManagerForm").activeSelf);
+        Assert.False(PlayerPrefs.HasKey("user_api_tokendemo"));
+        File.WriteAllText(Copy, "not sent");
+        Frames(60);
+        Assert.Empty(Server.Locks);
+        Assert.DoesNotContain("upload:", Output.ToString());
+    }
+
+    [Fact]
+    public void TheVersionCheckAndTheLinks()
+    {
+        Server.Data.version = "2.0";
+        Open(Dune("f3a9c1"));
+        Until(() => Find("DownloadNewVersion").activeSelf);
+        Files.DownloadNewVersion();
+        Files.ShowTutorial();
+        Assert.Contains("OpenURL https://www.norvador.com/APIREST/environments/files/DuneFS.zip", Output.ToString());
+        Assert.Contains("OpenURL https://www.norvador.com/p1671-bienvenue-sur-dune.html", Output.ToString());
+
+        Player.Reset();
+        Server.Data.version = "1.0";
+        Open(Dune("f3a9c1"));
+        Find("DownloadNewVersion").SetActive(true);
+        Until(() => !Find("DownloadNewVersion").activeSelf);
+    }
+
+    [Fact]
+    public void ShowHidePasswordSwitchesTheFieldType()
+    {
+        Open(Dune("f3a9c1"));
+        Ui.ShowHidePassword();
+        Assert.Equal(TMP_InputField.ContentType.Standard, Field("Password").contentType);
+        Ui.ShowHidePassword();
+        Assert.Equal(TMP_InputField.ContentType.Password, Field("Password").contentType);
+    }
+
+    [Fact]
+    public void TabAndShiftTabMoveBetweenTheFieldsWithoutWrapping()
+    {
+        Open(Dune("f3a9c1"));
+        EventSystem.current.SetSelectedGameObject(Find("Mail"));
+        foreach ((KeyCode[] keys, string selected) in new[] {
+            (new[] { KeyCode.Tab }, "Password"), (new[] { KeyCode.Tab }, "Password"),
+            (new[] { KeyCode.LeftShift, KeyCode.Tab }, "Mail"), (new[] { KeyCode.LeftShift, KeyCode.Tab }, "Mail") })
+        {
+            Input.Press(keys);
+            Frames(1);
+            Assert.Equal(selected, EventSystem.current.currentSelectedGameObject.name);
+        }
+    }
+
+    [Fact]
+    public void TheClockFollowsTheServerFromItsAnswer()
+    {
+        Open(Dune("f3a9c1"));
+        SignIn();
+        DuneTime duneTime = app.GetComponent<DuneTime>();
+        Run(duneTime.ServerTime());
+        Frames(1, 3600);
+        DateTime date = DateTime.ParseExact(duneTime.GetCurrentDateToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+        Assert.InRange((date - DateTime.Now).TotalSeconds, 3590, 3610);
+    }
+
+    [Fact]
+    public void OpeningSignedOutShowsTheFormOtherwiseTheAlerts()
+    {
+        Open(Dune("f3a9c1"));
+        Assert.True(Find("ConnexionForm").activeSelf && !Find("OpenWithoutFile").activeSelf);
+        Assert.Equal("demo.norvador.com", Field("Database").text);
+        FileAssociationManager.Instance.Activate(Dune("c0ffee", "other"));
+        Assert.True(Find("WrongDatabaseFileAlert").activeSelf);
+
+        Player.Reset();
+        Open(Path.Combine(Work, "program"));
+        Assert.True(Find("OpenWithoutFile").activeSelf && !Find("ConnexionForm").activeSelf);
+    }
+
+    [Fact]
+    public void TheDecryptedFileIsCopiedOpenedAndListed()
+    {
+        File.Delete(Copy);
+        Open(Dune("f3a9c1"));
+        SignIn();
+        Until(() => Field("FileNames").text == "rapport.txt");
+        Assert.Equal("first text", File.ReadAllText(Copy));
+        Assert.Contains("OpenURL " + Copy, Output.ToString());
+    }
+
+    [Fact]
+    public void ANameThatLeavesTheCacheIsRefused()
+    {
+        string outside = Path.GetFullPath(Path.Combine(Application.temporaryCachePath, "../x.txt"));
+        File.Delete(outside);
+        Open(Dune("b7e2d4"));
+        SignIn();
+        Until(() => Output.ToString().Contains("Nom de fichier invalide : ../x.txt"));
+        Assert.False(File.Exists(outside));
+        Assert.Equal("", Field("FileNames").text);
+    }
+
+    [Fact]
+    public void TheLockIsRenewedEvery10SecondsUntilTheUserSignsInElsewhere()
+    {
+        string dune = Open(Dune("f3a9c1"));
+        SignIn();
+        Until(() => Server.Locks.ContainsKey("42"));
+        float locked = Time.time;
+        Server.Locks.Clear();
+        Until(() => Server.Locks.ContainsKey("42"));
+        Assert.InRange(Time.time - locked, 9.9f, 10.6f);
+        Assert.Equal("7", Server.Locks["42"]["editing_user_id"]);
+        DateTime.ParseExact(Server.Locks["42"]["editing_date"], "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+
+        SignInElsewhere();
+        Until(() => Find("DisconnectedByOtherUser").activeSelf);
+        Assert.False(Find("FileManagerForm").activeSelf);
+        Assert.False(File.Exists(dune));
+    }
+
+    [Fact]
+    public void EachSaveOfTheCopyIsUploaded()
+    {
+        Open(Dune("f3a9c1"));
+        SignIn();
+        Until(() => Field("FileNames").text.Length > 0);
+        string stored = Path.Combine(Server.Storage, "42", "rapport.txt");
+        foreach (string text in new[] { "second text", "third text" })
+        {
+            File.WriteAllText(Copy, text);
+            File.SetLastWriteTime(Copy, DateTime.Now.AddMinutes(1));
+            Until(() => File.Exists(stored) && File.ReadAllText(stored) == text);
+        }
+    }
+
+    [Fact]
+    public void ClosingWaitsForEndProgramOrForceEndProgram()
+    {
+        string dune = Open(Dune("f3a9c1"));
+        SignIn();
+        Until(() => Field("FileNames").text.Length > 0);
+        Application.Quit();
+        Assert.True(Find("ClosingAlert").activeSelf);
+        Assert.False(Player.quit);
+
+        File.WriteAllText(Copy, "last text");
+        File.SetLastWriteTime(Copy, DateTime.Now.AddMinutes(1));
+        Files.EndProgram();
+        Until(() => Player.quit);
+        Assert.Equal("last text", File.ReadAllText(Path.Combine(Server.Storage, "42", "rapport.txt")));
+        Assert.False(File.Exists(dune));
+
+        Player.Reset();
+        dune = Open(Dune("f3a9c1"));
+        Until(() => Field("FileNames").text.Length > 0);
+        Files.ForceEndProgram();
+        Assert.True(Player.quit);
+        Assert.True(File.Exists(dune));
+    }
+}
