@@ -28,7 +28,7 @@ new Thread(() =>
 }) { IsBackground = true }.Start();
 Player.Run(() =>
 {
-    while (commands.TryTake(out string command)) Window.Execute(app, command);
+    if (commands.TryTake(out string command)) Window.Execute(app, command);
 });
 
 public static class Window
