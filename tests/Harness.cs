@@ -16,13 +16,14 @@ using Xunit;
 public abstract class Harness
 {
     protected static readonly ApiServer Server;
-    protected static readonly StringWriter Output = new StringWriter();
+    static readonly StringWriter output = new StringWriter();
+    static readonly TextWriter console = TextWriter.Synchronized(output);
     protected static readonly string Work = Directory.CreateTempSubdirectory("client-tests").FullName;
 
     static Harness()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Work, "config"));
-        Console.SetOut(TextWriter.Synchronized(Output));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Work, "config")).FullName);
+        Console.SetOut(console);
         Server = ApiServer.Create(new[] { "--urls", "http://127.0.0.1:0", "--storage", Path.Combine(Work, "storage") });
         Server.App.StartAsync().Wait();
         Environment.SetEnvironmentVariable("WEB_REQUEST_SERVER", Server.App.Urls.First());
@@ -31,10 +32,17 @@ public abstract class Harness
     protected Harness()
     {
         Player.Reset();
+        Thread.Sleep(100); // for what an earlier test left in flight to land
         PlayerPrefs.DeleteAll();
         Server.Data.version = "1.0";
         Server.Locks.Clear();
-        Output.GetStringBuilder().Clear();
+        lock (console) output.GetStringBuilder().Clear();
+    }
+
+    /// <summary>What the program and the server printed since the test began.</summary>
+    protected static string Printed
+    {
+        get { lock (console) return output.ToString(); }
     }
 
     /// <summary>Steps frames of deltaTime until done holds, for at most 10 s of real time.</summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using FenriRio.UniversalFileAssociation;
 using NorvaDor;
 using NorvaDor.API;
@@ -24,7 +25,7 @@ public class ProgramTests : Harness
     /// <summary>A new .dune file of that crypt and database, with some bytes.</summary>
     static string Dune(string crypt, string database = "demo")
     {
-        string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, crypt + "." + database + ".dune");
+        string path = Path.Combine(Work, crypt + "." + database + ".dune");
         File.WriteAllText(path, "first text");
         return path;
     }
@@ -86,7 +87,7 @@ public class ProgramTests : Harness
         SignInElsewhere();
         Player.Reset();
         Open(Dune("f3a9c1"));
-        Until(() => Output.ToString().Contains("\"401\""));
+        Until(() => Printed.Contains("\"401\""));
         Frames(2);
         Assert.True(Find("ConnexionForm").activeSelf && !Find("FileManagerForm").activeSelf);
         Assert.Equal(Mail, Field("Mail").text);
@@ -103,8 +104,8 @@ public class ProgramTests : Harness
         Assert.False(PlayerPrefs.HasKey("user_api_tokendemo"));
         File.WriteAllText(Copy, "not sent");
         Frames(60);
-        Assert.Empty(Server.Locks);
-        Assert.DoesNotContain("upload:", Output.ToString());
+        Assert.DoesNotContain("lock:", Printed);
+        Assert.DoesNotContain("upload:", Printed);
     }
 
     [Fact]
@@ -115,8 +116,8 @@ public class ProgramTests : Harness
         Until(() => Find("DownloadNewVersion").activeSelf);
         Files.DownloadNewVersion();
         Files.ShowTutorial();
-        Assert.Contains("OpenURL https://www.norvador.com/APIREST/environments/files/DuneFS.zip", Output.ToString());
-        Assert.Contains("OpenURL https://www.norvador.com/p1671-bienvenue-sur-dune.html", Output.ToString());
+        Assert.Contains("OpenURL https://www.norvador.com/APIREST/environments/files/DuneFS.zip", Printed);
+        Assert.Contains("OpenURL https://www.norvador.com/p1671-bienvenue-sur-dune.html", Printed);
 
         Player.Reset();
         Server.Data.version = "1.0";
@@ -154,7 +155,9 @@ public class ProgramTests : Harness
     public void TheClockFollowsTheServerFromItsAnswer()
     {
         Open(Dune("f3a9c1"));
-        SignIn();
+        bool signed = false;
+        app.GetComponent<UserController>().Authentification(Mail, "secret", () => signed = true, () => Assert.Fail("refused"));
+        Until(() => signed);
         DuneTime duneTime = app.GetComponent<DuneTime>();
         Run(duneTime.ServerTime());
         Frames(1, 3600);
@@ -184,7 +187,7 @@ public class ProgramTests : Harness
         SignIn();
         Until(() => Field("FileNames").text == "rapport.txt");
         Assert.Equal("first text", File.ReadAllText(Copy));
-        Assert.Contains("OpenURL " + Copy, Output.ToString());
+        Assert.Contains("OpenURL " + Copy, Printed);
     }
 
     [Fact]
@@ -194,7 +197,7 @@ public class ProgramTests : Harness
         File.Delete(outside);
         Open(Dune("b7e2d4"));
         SignIn();
-        Until(() => Output.ToString().Contains("Nom de fichier invalide : ../x.txt"));
+        Until(() => Printed.Contains("Nom de fichier invalide : ../x.txt"));
         Assert.False(File.Exists(outside));
         Assert.Equal("", Field("FileNames").text);
     }
@@ -204,13 +207,11 @@ public class ProgramTests : Harness
     {
         string dune = Open(Dune("f3a9c1"));
         SignIn();
-        Until(() => Server.Locks.ContainsKey("42"));
-        float locked = Time.time;
-        Server.Locks.Clear();
-        Until(() => Server.Locks.ContainsKey("42"));
-        Assert.InRange(Time.time - locked, 9.9f, 10.6f);
-        Assert.Equal("7", Server.Locks["42"]["editing_user_id"]);
-        DateTime.ParseExact(Server.Locks["42"]["editing_date"], "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+        Until(() => Server.Locks.Count >= 3);
+        // Dated by the program's clock, which follows the server's once it has answered.
+        List<DateTime> dates = Server.Locks.Select(entry => DateTime.ParseExact(entry.fields["editing_date"], "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)).Order().ToList();
+        Assert.Equal(10, (dates[^1] - dates[^2]).TotalSeconds);
+        Assert.All(Server.Locks, entry => Assert.Equal(("42", "7"), (entry.id, entry.fields["editing_user_id"])));
 
         SignInElsewhere();
         Until(() => Find("DisconnectedByOtherUser").activeSelf);

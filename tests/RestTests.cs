@@ -41,7 +41,7 @@ public class RestTests : Harness
         Run(Rest.Post("file/dunefs/42", json => sent = true, Assert.Fail, fields, token, new List<string> { "fichier" }));
         Assert.True(sent);
         Assert.Equal("new text", File.ReadAllText(Path.Combine(Server.Storage, "42", "rapport.txt")));
-        Assert.Contains("(note.txt, text/plain, 8 bytes)", Output.ToString());
+        Assert.Contains("(note.txt, text/plain, 8 bytes)", Printed);
 
         fields = Fields();
         fields.Add("fichier", Path.Combine(Work, "missing.txt"));
@@ -59,7 +59,7 @@ public class RestTests : Harness
         fields.Add("editing_user_id", "7");
         fields.Add("editing_date", "2026-01-02 03:04:05");
         Run(Rest.Put("file/", "42", json => { }, Assert.Fail, fields, token));
-        Assert.Equal("2026-01-02 03:04:05", Server.Locks["42"]["editing_date"]);
+        Assert.Contains(Server.Locks, entry => entry.id == "42" && entry.fields["editing_date"] == "2026-01-02 03:04:05");
         Run(Rest.Delete("file", "42", Assert.Fail, json => error = json, Fields(), token));
         Assert.Equal("404", RestUtilities.GetError(error).code);
     }

@@ -40,8 +40,8 @@ public class ApiServer
     public string Storage { get; private set; }
     public WebApplication App { get; private set; }
 
-    /// <summary>The fields of the last lock of each file id.</summary>
-    public ConcurrentDictionary<string, Dictionary<string, string>> Locks { get; } = new();
+    /// <summary>Each lock in the order it came: the file id and the fields.</summary>
+    public ConcurrentQueue<(string id, Dictionary<string, string> fields)> Locks { get; } = new();
 
     // The current token of each user id.
     readonly ConcurrentDictionary<string, string> tokens = new();
@@ -124,7 +124,7 @@ public class ApiServer
     IResult Lock(string id, Dictionary<string, string> parameters)
     {
         if (!Data.files.Any(row => row.id == id)) return Fail(404, "fichier inconnu : " + id);
-        Locks[id] = parameters;
+        Locks.Enqueue((id, parameters));
         Console.WriteLine("lock: file " + id + " by user " + parameters.GetValueOrDefault("editing_user_id") + " at " + parameters.GetValueOrDefault("editing_date"));
         return Results.Json(new { datas = Array.Empty<object>() });
     }
@@ -135,7 +135,9 @@ public class ApiServer
         if (file == null || upload == null) return Fail(404, "fichier inconnu ou absent : " + id);
         string path = Path.Combine(Storage, id, Path.GetFileName(file.name));
         Directory.CreateDirectory(Path.GetDirectoryName(path));
-        using (FileStream stream = File.Create(path)) upload.CopyTo(stream);
+        // Written aside and moved in place, so that a reader sees the old bytes or the new ones.
+        using (FileStream stream = File.Create(path + ".part")) upload.CopyTo(stream);
+        File.Move(path + ".part", path, true);
         Console.WriteLine("upload: file " + id + " (" + upload.FileName + ", " + upload.ContentType + ", " + upload.Length + " bytes) stored at " + path);
         return Results.Json(new { datas = Array.Empty<object>() });
     }
