@@ -167,9 +167,13 @@ namespace UnityEngine
             Send(live ? "OnEnable" : "OnDisable");
         }
 
+        // Each script's message methods, looked up once a type and message.
+        static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
+
         internal void Send(string message)
         {
-            MethodInfo method = GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+            if (!messages.TryGetValue((GetType(), message), out MethodInfo method))
+                messages[(GetType(), message)] = method = GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
             try
             {
                 method?.Invoke(this, null);

@@ -14,19 +14,17 @@ namespace UnityEngine
     {
         readonly List<(string name, string value)> fields = new List<(string, string)>();
         readonly List<(string name, byte[] data, string fileName, string mimeType)> files = new List<(string, byte[], string, string)>();
-        readonly string boundary = Guid.NewGuid().ToString("N");
 
         public void AddField(string fieldName, string value) => fields.Add((fieldName, value));
         public void AddBinaryData(string fieldName, byte[] contents, string fileName, string mimeType) => files.Add((fieldName, contents, fileName, mimeType));
         public byte[] data => Content().ReadAsByteArrayAsync().Result;
-        internal string contentType => Content().Headers.ContentType.ToString();
 
         // Url-encoded without files, multipart with them.
-        HttpContent Content()
+        internal HttpContent Content()
         {
             if (files.Count == 0)
                 return new FormUrlEncodedContent(fields.ConvertAll(field => new KeyValuePair<string, string>(field.name, field.value)));
-            MultipartFormDataContent multipart = new MultipartFormDataContent(boundary);
+            MultipartFormDataContent multipart = new MultipartFormDataContent();
             foreach (var field in fields) multipart.Add(new StringContent(field.value), field.name);
             foreach (var file in files)
             {
@@ -84,11 +82,15 @@ namespace UnityEngine.Networking
         public static UnityWebRequest Put(string uri, byte[] bodyData) =>
             new UnityWebRequest(uri, "PUT") { uploadHandler = new UploadHandlerRaw(bodyData), downloadHandler = new DownloadHandlerBuffer() };
 
-        public static UnityWebRequest Post(string uri, WWWForm formData) => new UnityWebRequest(uri, "POST")
+        public static UnityWebRequest Post(string uri, WWWForm formData)
         {
-            uploadHandler = new UploadHandlerRaw(formData.data) { contentType = formData.contentType },
-            downloadHandler = new DownloadHandlerBuffer()
-        };
+            HttpContent content = formData.Content();
+            return new UnityWebRequest(uri, "POST")
+            {
+                uploadHandler = new UploadHandlerRaw(content.ReadAsByteArrayAsync().Result) { contentType = content.Headers.ContentType.ToString() },
+                downloadHandler = new DownloadHandlerBuffer()
+            };
+        }
 
         public void SetRequestHeader(string name, string value) => headers[name] = value;
 
