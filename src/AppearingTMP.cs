@@ -38,17 +38,20 @@ public class AppearingTMP : MonoBehaviour
     IEnumerator Appearing() {
         int counter = 0;
         int loopCounter = 0;
+        // Generates the text info now, as on first activation it is not built yet and would count
+        // no characters.
+        textMeshProUGUI.ForceMeshUpdate();
         while(true)
         {   
             int totalVisibleCharacters = textMeshProUGUI.textInfo.characterCount;
-            // The modulo runs the visible count from 0 to total+1. With 10 characters that is
-            // 0..11, so the full text holds for two steps before restarting at zero.
-            int countVisibleCharacters = counter % (totalVisibleCharacters + 2);
+            // The modulo runs the visible count from 0 to total. With 10 characters that is 0..10,
+            // so the full text holds for one step before restarting at zero.
+            int countVisibleCharacters = counter % (totalVisibleCharacters + 1);
             
 
             textMeshProUGUI.maxVisibleCharacters = countVisibleCharacters;
 
-            // Both end-of-text steps wait timeBeforeLoop and both count toward numberOfLoop.
+            // The end-of-text step waits timeBeforeLoop and counts toward numberOfLoop.
             if (countVisibleCharacters >= totalVisibleCharacters) {
                 yield return new WaitForSeconds(timeBeforeLoop);
                 if (++loopCounter == numberOfLoop) {

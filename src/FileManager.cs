@@ -40,6 +40,7 @@ public class FileManager : MonoBehaviour
         public bool isOpen;
 
         public bool found;
+        public bool decrypting;
 
         public DateTime lastWriteTime;
     }
@@ -120,14 +121,15 @@ public class FileManager : MonoBehaviour
             fileInfo.crypt = fileInfo.crypt.Replace(".dune", "");
 
             string db = fileInfo.crypt.Substring(fileInfo.crypt.IndexOf(".")+1);
-            // The first file fixes databaseName. A later mismatch only shows the alert, and
-            // execution continues below.
+            // The first file fixes databaseName. A later mismatch shows the alert, and that file is
+            // not tracked.
             if (userController.databaseName.Length > 0)
             {
                 if (userController.databaseName != db)
                 {
                     fileManagerForm.SetActive(false);
                     wrongDatabaseFileAlert.SetActive(true);
+                    return;
                 }
             } else {
                 userController.databaseName = db;
@@ -161,7 +163,9 @@ public class FileManager : MonoBehaviour
         
         foreach (FileInfo fileInfo in files)
         {
-            if (!fileInfo.isOpen) {
+            // A file whose decrypt is still pending is not requested again.
+            if (!fileInfo.isOpen && !fileInfo.decrypting) {
+                fileInfo.decrypting = true;
                 Dictionary<string, object> fields = userController.GenerateDefaultParameters();
                 Debug.Log("Envoie du crypte : " + fileInfo.crypt);
                 
@@ -205,6 +209,7 @@ public class FileManager : MonoBehaviour
                         
                     },
                     (string jsonError) => {
+                        fileInfo.decrypting = false;
                         Debug.Log(jsonError);
                     },
                     fields,
@@ -287,11 +292,15 @@ public class FileManager : MonoBehaviour
      *  Supprime les fichiers en cache lors de la fermeture de l'application
      */
     private IEnumerator WaitingForCloseProgram() {
-        while (!closingProgram) {      
+        // After closing is asked, passes go on until no file is processing, so a failed last upload
+        // is sent again.
+        while (!closingProgram || files.Exists(fileInfo => fileInfo.processing)) {      
 
-            // Polls once per frame. Uploads run one at a time because the loop waits for each.
+            // Polls once per frame. Uploads run one at a time because the loop waits for each. A
+            // pass goes through a copy of the list, which AddFile or ClearFiles may change during an
+            // upload.
             yield return null;
-            foreach (FileInfo fileInfo in files)
+            foreach (FileInfo fileInfo in files.ToArray())
             {
                 if (fileInfo.isOpen) {
                     

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using FenriRio.UniversalFileAssociation;
 using NorvaDor;
 using NorvaDor.API;
@@ -73,6 +74,12 @@ public class ProgramTests : Harness
         Assert.Equal("Bonjour Jean DUPONT, vous éditez les fichiers suivants :", Field("UserName").text);
         Assert.Equal(Mail, PlayerPrefs.GetString("user_emaildemo"));
         Assert.Equal(app.GetComponent<UserController>().authentification.user_api_token, PlayerPrefs.GetString("user_api_tokendemo"));
+
+        // Return leaves a signed-in user as he is.
+        Input.Press(KeyCode.Return);
+        Frames(1);
+        Thread.Sleep(500);
+        Assert.Single(Printed.Split('\n'), line => line.StartsWith("sign-in:"));
     }
 
     [Fact]
@@ -177,6 +184,9 @@ public class ProgramTests : Harness
         Player.Reset();
         Open(Path.Combine(Work, "program"));
         Assert.True(Find("OpenWithoutFile").activeSelf && !Find("ConnexionForm").activeSelf);
+        Input.Press(KeyCode.Return);
+        Frames(1);
+        Assert.DoesNotContain("Exception", Printed);
     }
 
     [Fact]
@@ -185,9 +195,12 @@ public class ProgramTests : Harness
         File.Delete(Copy);
         Open(Dune("f3a9c1"));
         SignIn();
-        Until(() => Field("FileNames").text == "rapport.txt");
+        // Another file, opened before the first one's name has come back.
+        FileAssociationManager.Instance.Activate(Dune("b7e2d4"));
+        Until(() => Field("FileNames").text == "rapport.txt" && Printed.Contains("Nom de fichier invalide"));
+        Frames(4);
         Assert.Equal("first text", File.ReadAllText(Copy));
-        Assert.Contains("OpenURL " + Copy, Printed);
+        Assert.Single(Printed.Split('\n'), line => line == "OpenURL " + Copy);
     }
 
     [Fact]
@@ -230,6 +243,12 @@ public class ProgramTests : Harness
         {
             File.WriteAllText(Copy, text);
             File.SetLastWriteTime(Copy, DateTime.Now.AddMinutes(1));
+            // Another file, opened during the first upload.
+            if (text == "second text")
+            {
+                Until(() => Find("Loading").activeSelf);
+                FileAssociationManager.Instance.Activate(Dune("b7e2d4"));
+            }
             Until(() => File.Exists(stored) && File.ReadAllText(stored) == text);
         }
     }
@@ -246,7 +265,13 @@ public class ProgramTests : Harness
 
         File.WriteAllText(Copy, "last text");
         File.SetLastWriteTime(Copy, DateTime.Now.AddMinutes(1));
+        // The server out of reach for the first upload: the program sends again and quits after.
+        string server = Environment.GetEnvironmentVariable("WEB_REQUEST_SERVER");
+        Environment.SetEnvironmentVariable("WEB_REQUEST_SERVER", "http://127.0.0.1:1");
         Files.EndProgram();
+        Frames(8);
+        Environment.SetEnvironmentVariable("WEB_REQUEST_SERVER", server);
+        Assert.False(Player.quit);
         Until(() => Player.quit);
         Assert.Equal("last text", File.ReadAllText(Path.Combine(Server.Storage, "42", "rapport.txt")));
         Assert.False(File.Exists(dune));

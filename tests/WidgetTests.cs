@@ -64,15 +64,15 @@ public class WidgetTests : Harness
         appearing.timeBetweenCharacters = 0.25f;
         appearing.desactivateOnEndLoop = desactivateOnEndLoop;
         appearing.gameObject.SetActive(true);
-        Assert.Equal(0, text.maxVisibleCharacters);
-        foreach (int visible in new[] { 1, 2, 3, 3, 3 })
+        // The visible counts, each run of one count written once: two reveals, one per loop.
+        string seen = "0";
+        for (int i = 0; i < 30; i++)
         {
             Frames(1);
-            Assert.Equal(visible, text.maxVisibleCharacters);
+            if (seen[^1] - '0' != text.maxVisibleCharacters) seen += text.maxVisibleCharacters;
         }
-        Frames(8);
+        Assert.Equal("01230123", seen);
         Assert.Equal(!desactivateOnEndLoop, appearing.gameObject.activeSelf);
-        Assert.True(text.maxVisibleCharacters >= 3);
     }
 
     [Fact]

@@ -235,8 +235,8 @@ namespace NorvaDor {
                 }
             }
 
-            // Return submits the login form whatever is selected.
-            if (Input.GetKeyDown (KeyCode.Return)) {
+            // Return submits the login form, whatever is selected, while that form is shown.
+            if (Input.GetKeyDown (KeyCode.Return) && connexionForm.activeSelf) {
                 Authentification ();
             }
         }

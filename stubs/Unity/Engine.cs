@@ -293,6 +293,7 @@ namespace UnityEngine
                 }
             foreach (Behaviour behaviour in behaviours.ToArray()) if (behaviour.live) behaviour.Send("Update");
             foreach (Coroutine coroutine in routines.ToArray()) if (!coroutine.done && coroutine.Ready) coroutine.Step();
+            foreach (Behaviour behaviour in behaviours.ToArray()) if (behaviour.live) behaviour.Send("LateUpdate");
             routines.RemoveAll(coroutine => coroutine.done);
             foreach (var destroy in destroys.ToArray())
                 if (destroy.due <= Time.time)

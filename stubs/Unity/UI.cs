@@ -50,7 +50,10 @@ namespace TMPro
     {
         public string text = "";
         public int maxVisibleCharacters = 99999;
-        public TMP_TextInfo textInfo => new TMP_TextInfo { characterCount = text?.Length ?? 0 };
+        // Built as the mesh is: at the end of each frame in which the text is active, or by ForceMeshUpdate.
+        public TMP_TextInfo textInfo { get; } = new TMP_TextInfo();
+        public void ForceMeshUpdate() => textInfo.characterCount = text?.Length ?? 0;
+        protected void LateUpdate() => ForceMeshUpdate();
     }
 
     public class TextMeshProUGUI : TMP_Text { }
