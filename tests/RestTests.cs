@@ -60,6 +60,14 @@ public class RestTests : Harness
         fields.Add("editing_date", "2026-01-02 03:04:05");
         Run(Rest.Put("file/", "42", json => { }, Assert.Fail, fields, token));
         Assert.Contains(Server.Locks, entry => entry.id == "42" && entry.fields["editing_date"] == "2026-01-02 03:04:05");
+        // With a file key the body is multipart, and the file's path is left out of the signature.
+        string path = Path.Combine(Work, "lock.txt");
+        File.WriteAllText(path, "text");
+        fields = Fields();
+        fields.Add("fichier", path);
+        bool locked = false;
+        Run(Rest.Put("file/", "42", json => locked = true, Assert.Fail, fields, token, new List<string> { "fichier" }));
+        Assert.True(locked);
         Run(Rest.Delete("file", "42", Assert.Fail, json => error = json, Fields(), token));
         Assert.Equal("404", RestUtilities.GetError(error).code);
     }
@@ -89,6 +97,7 @@ public class RestTests : Harness
         Assert.Equal(new[] { 1, 2, 3 }, RestUtilities.ConcatListOfIdsToInt(new List<string> { "1,2", "2,,3" }));
         Assert.Equal(new[] { 4, 5 }, RestUtilities.FromStringArrayInt("4,,5"));
         Assert.Equal("[\"a\",\"b\"]", RestUtilities.FromStringArrayToJson(new[] { "a", "b" }));
+        Assert.Equal("[]", RestUtilities.FromStringArrayToJson(new string[0]));
 
         string json = RestUtilities.AddEntryInJson(RestUtilities.AddEntryInJson("", "k", "v"), "l", "w");
         Assert.Equal("{\"k\":\"v\",\"l\":\"w\"}", json);

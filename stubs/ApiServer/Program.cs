@@ -5,7 +5,6 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using Microsoft.AspNetCore.WebUtilities;
 
 ApiServer.Create(args).App.Run();
 
@@ -64,14 +63,12 @@ public class ApiServer
         string[] route = (path ?? "").Split('/', StringSplitOptions.RemoveEmptyEntries);
         Dictionary<string, string> parameters = request.Query.ToDictionary(pair => pair.Key, pair => pair.Value.ToString());
         IFormFile upload = null;
-        if (request.Method == "PUT")
+        if (request.HasFormContentType)
         {
-            // Url-encoded, whatever the Content-type says.
-            foreach (var pair in QueryHelpers.ParseQuery(await new StreamReader(request.Body).ReadToEndAsync())) parameters[pair.Key] = pair.Value;
-        }
-        else if (request.HasFormContentType)
-        {
-            IFormCollection form = await request.ReadFormAsync();
+            // Read as its Content-Type says; a multipart type with no boundary can't be read.
+            IFormCollection form;
+            try { form = await request.ReadFormAsync(); }
+            catch (InvalidDataException e) { return Fail(400, e.Message); }
             foreach (var pair in form) parameters[pair.Key] = pair.Value;
             upload = form.Files.GetFile("fichier");
         }

@@ -17,14 +17,16 @@ namespace UnityEngine
 
         public void AddField(string fieldName, string value) => fields.Add((fieldName, value));
         public void AddBinaryData(string fieldName, byte[] contents, string fileName, string mimeType) => files.Add((fieldName, contents, fileName, mimeType));
+        readonly string boundary = Guid.NewGuid().ToString();
         public byte[] data => Content().ReadAsByteArrayAsync().Result;
+        public Dictionary<string, string> headers => new Dictionary<string, string> { { "Content-Type", Content().Headers.ContentType.ToString() } };
 
         // Url-encoded without files, multipart with them.
         internal HttpContent Content()
         {
             if (files.Count == 0)
                 return new FormUrlEncodedContent(fields.ConvertAll(field => new KeyValuePair<string, string>(field.name, field.value)));
-            MultipartFormDataContent multipart = new MultipartFormDataContent();
+            MultipartFormDataContent multipart = new MultipartFormDataContent(boundary);
             foreach (var field in fields) multipart.Add(new StringContent(field.value), field.name);
             foreach (var file in files)
             {

@@ -57,6 +57,11 @@ namespace UnityEngine
 
     public class Sprite : Object { }
 
+    public static class Mathf
+    {
+        public static float Abs(float f) => Math.Abs(f);
+    }
+
     public static class Time
     {
         public static float deltaTime { get; internal set; }

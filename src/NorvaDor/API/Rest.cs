@@ -34,7 +34,7 @@ namespace NorvaDor.API
                 url += "?";
                 url += QueryStringBuilder.BuildQueryString(parameters, "&");
             }
-            UnityWebRequest www = UnityWebRequest.Get(url);
+            using UnityWebRequest www = UnityWebRequest.Get(url);
             if (userAPIToken.Length != 0)
             {
                 // The header is only sent when a token is given; without one the request goes out
@@ -64,7 +64,7 @@ namespace NorvaDor.API
                 url += "?";
                 url += QueryStringBuilder.BuildQueryString(parameters, "&");
             }
-            UnityWebRequest www = UnityWebRequest.Get(url);
+            using UnityWebRequest www = UnityWebRequest.Get(url);
             if (userAPIToken.Length != 0)
             {
                 www.SetRequestHeader("Authorization", GenerateAuthorizationKey(userAPIToken, parameters));
@@ -84,12 +84,10 @@ namespace NorvaDor.API
                 // so "report.pdf" becomes "report(1).pdf", then "report(2).pdf".
                 if (System.IO.File.Exists(savePath))
                 {
-                    // LastIndexOf returns -1 when the path has no dot, and Substring then throws,
-                    // so savePath must carry an extension.
-                    string ext = savePath.Substring(savePath.LastIndexOf("."));
-                    // Replace removes every occurrence of the extension text, not just the
-                    // trailing one.
-                    string substitute = savePath.Replace(ext, "");
+                    // The extension of the file name alone, empty when it has none; only that
+                    // trailing text is cut off.
+                    string ext = Path.GetExtension(savePath);
+                    string substitute = savePath.Substring(0, savePath.Length - ext.Length);
                     
                     int count = 1;
                     // Counting starts at 1 and stops at the first number with no file.
@@ -102,8 +100,17 @@ namespace NorvaDor.API
                 }
 
                 // The bytes are written before successFunction runs, so the callback can rely on
-                // the file being present.
-                System.IO.File.WriteAllBytes(savePath, www.downloadHandler.data);
+                // the file being present. A failed write goes to errorFunction instead.
+                try
+                {
+                    System.IO.File.WriteAllBytes(savePath, www.downloadHandler.data);
+                }
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+                {
+                    Debug.Log("Error " + e.GetType().Name);
+                    errorFunction("Error " + e.GetType().Name);
+                    yield break;
+                }
                 successFunction(www.downloadHandler.text);
             }
         }
@@ -162,7 +169,7 @@ namespace NorvaDor.API
             {
                 yield break;
             }
-            UnityWebRequest www = UnityWebRequest.Post(url, form);
+            using UnityWebRequest www = UnityWebRequest.Post(url, form);
             // Unlike Get, POST always sends the signature, so a token is expected.
             www.SetRequestHeader("Authorization", GenerateAuthorizationKey(userAPIToken, parameters));
             www.downloadHandler = new DownloadHandlerBuffer();
@@ -187,7 +194,7 @@ namespace NorvaDor.API
             // The id goes into the path unescaped.
             string url = basePath + URI + "/" + idToDelete;
             
-            UnityWebRequest www = new UnityWebRequest(url, "DELETE");
+            using UnityWebRequest www = new UnityWebRequest(url, "DELETE");
             www.SetRequestHeader("Authorization", GenerateAuthorizationKey(userAPIToken, parameters));
             WWWForm form = new WWWForm();
 
@@ -246,6 +253,8 @@ namespace NorvaDor.API
                         // A read failure here is not caught and stops the coroutine before any
                         // callback runs.
                         AddFileToForm(form, kvp.Key, kvp.Value.ToString());
+                        // As in Post, the path is left out of the signature.
+                        parameters.Remove(kvp.Key);
                     }
                     else
                     {
@@ -253,18 +262,18 @@ namespace NorvaDor.API
                     }
                 }
             }
-            UnityWebRequest www = UnityWebRequest.Put(url, form.data);
-            // A "filters" parameter switches the body to url-encoded; any other body is labelled
-            // multipart, though the header carries no boundary.
+            using UnityWebRequest www = UnityWebRequest.Put(url, form.data);
+            // A "filters" parameter switches the body to url-encoded; any other body is labelled as
+            // the form built it: url-encoded without files, multipart with its boundary with them.
             if (parameters.ContainsKey("filters"))
             {
                 www.SetRequestHeader("Content-type", "application/x-www-form-urlencoded");
             }
             else
             {
-                www.SetRequestHeader("Content-type", "multipart/form-data");
+                www.SetRequestHeader("Content-type", form.headers["Content-Type"]);
             }
-            // The signature uses parameters as given, file paths included, unlike Post.
+            // The signature uses the parameters left once the file keys are removed, as in Post.
             www.SetRequestHeader("Authorization", GenerateAuthorizationKey(userAPIToken, parameters));
             
             www.downloadHandler = new DownloadHandlerBuffer();

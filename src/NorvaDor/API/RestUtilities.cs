@@ -26,8 +26,9 @@ namespace NorvaDor.API
         public static T GetObjectFromDatas<T>(string json, int index = 0)
         {
             Data<T> data = JsonConvert.DeserializeObject<Data<T>>(json);
-            // An out-of-range index gives default(T) instead of throwing.
-            if (data.datas.Count > index)
+            // An out-of-range index, or a reply with no datas list, gives default(T) instead of
+            // throwing.
+            if (data.datas != null && data.datas.Count > index)
             {
                 return data.datas[index];
             }
@@ -67,11 +68,12 @@ namespace NorvaDor.API
             string jsonArray = "[";
             foreach (var value in values)
             {
-                // Values are not escaped, so a quote inside a value breaks the JSON.
-                jsonArray += "\"" + value + "\",";
+                // Each value is quoted and escaped as a JSON string.
+                jsonArray += JsonConvert.ToString(value) + ",";
             }
-            // An empty array leaves just "[" here, and the result is "]" rather than "[]".
-            jsonArray = jsonArray.Substring(0, jsonArray.Length - 1);
+            // Drops the last comma; an empty array has none, and gives "[]".
+            if (values.Length > 0)
+                jsonArray = jsonArray.Substring(0, jsonArray.Length - 1);
             jsonArray += "]";
             return jsonArray;
         }
@@ -167,8 +169,8 @@ namespace NorvaDor.API
             else
             {
                 Dictionary<string, string> temp = JsonConvert.DeserializeObject<Dictionary<string, string>>(json);
-                // Add throws if the key is already in the object.
-                temp.Add(key, value);
+                // A key already in the object gets the new value.
+                temp[key] = value;
                 json = JsonConvert.SerializeObject(temp);
             }
             return json;

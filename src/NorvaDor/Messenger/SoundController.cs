@@ -35,8 +35,8 @@ namespace NorvaDor.Messenger {
       audioSource.spatialBlend = spatialBlend;
       audioSource.Play ();
 
-      // Lifetime is the clip length in seconds, taken at pitch 1.
-      Destroy (instance, audioClip.length);
+      // Lifetime is the clip length in seconds at the given pitch.
+      Destroy (instance, audioClip.length / Mathf.Abs (pitch));
     }
 
     /**
@@ -60,13 +60,19 @@ namespace NorvaDor.Messenger {
     private IEnumerator PlaySound (GameObject instance, float playForHowLong, float timeBetweenPlay) {
       AudioSource audioSource = instance.GetComponent<AudioSource> ();
       float timer = 0;
+      float pause = timeBetweenPlay;
 
       // Unity's null check ends the loop when the instance is destroyed elsewhere, for example by
       // FlushAllSound.
       while (instance != null && timer <= playForHowLong) {
-        // Replays immediately whenever the clip stops.
+        // Replays once the clip has been stopped for timeBetweenPlay seconds.
         if (!audioSource.isPlaying) {
-          audioSource.Play ();
+          if (pause >= timeBetweenPlay) {
+            audioSource.Play ();
+            pause = 0;
+          } else {
+            pause += Time.deltaTime;
+          }
         }
         timer += Time.deltaTime;
         yield return null;
