@@ -87,9 +87,9 @@ public class FileManager : MonoBehaviour
         StartCoroutine(UpdateFileTimer());
     }
 
-    private void FileActivatedHandler(FileInformation s)
+    private void FileActivatedHandler(FileInformation fileInformation)
     {
-        AddFile(s.Path);
+        AddFile(fileInformation.Path);
     }
 
     private void AddFile(string path)
@@ -305,7 +305,7 @@ public class FileManager : MonoBehaviour
                 if (fileInfo.isOpen) {
                     
                     // A different write time means the editor saved the copy.
-                    if (!fileInfo.lastWriteTime.Equals(File.GetLastWriteTime(@fileInfo.tempFilePath))) {
+                    if (!fileInfo.lastWriteTime.Equals(File.GetLastWriteTime(fileInfo.tempFilePath))) {
 
                         yield return StartCoroutine(SendToServer(fileInfo)); 
                     } 
@@ -331,11 +331,11 @@ public class FileManager : MonoBehaviour
         Dictionary<string, object> fields = userController.GenerateDefaultParameters();
         
         // Sent under the key also named in the final list argument of the call.
-        fields.Add("fichier", @fileInfo.tempFilePath);
+        fields.Add("fichier", fileInfo.tempFilePath);
         
         fields.Add("simulate_PUT", "1");
         // The write time of the bytes being sent, so that a save during the upload is sent next.
-        DateTime sentWriteTime = File.GetLastWriteTime(@fileInfo.tempFilePath);
+        DateTime sentWriteTime = File.GetLastWriteTime(fileInfo.tempFilePath);
         yield return StartCoroutine(
             Rest.Post(
                 "file/dunefs/" + fileInfo.fileId, 
@@ -426,15 +426,15 @@ public class FileManager : MonoBehaviour
 
             if (userUIController.connected) {
                 
-                bool noProcessing = false;
+                bool processing = false;
                 foreach (FileInfo fileInfo in instance.files)
                 {
                     if (fileInfo.processing) {
-                        noProcessing = true;    
+                        processing = true;    
                     }
                 }
 
-                if (noProcessing) {
+                if (processing) {
                     instance.fileManagerForm.SetActive(false);
                     instance.closingAlert.SetActive(true);
                     return false;
