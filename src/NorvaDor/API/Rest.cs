@@ -82,7 +82,7 @@ namespace NorvaDor.API
             {
                 // An existing file is never overwritten; a free numbered name is picked instead,
                 // so "report.pdf" becomes "report(1).pdf", then "report(2).pdf".
-                if (System.IO.File.Exists(savePath))
+                if (File.Exists(savePath))
                 {
                     // The extension of the file name alone, empty when it has none; only that
                     // trailing text is cut off.
@@ -91,7 +91,7 @@ namespace NorvaDor.API
                     
                     int count = 1;
                     // Counting starts at 1 and stops at the first number with no file.
-                    while(File.Exists(substitute + "(" + count.ToString() + ")" + ext))
+                    while(File.Exists(substitute + "(" + count + ")" + ext))
                     {
                         count++;
                     }
@@ -103,7 +103,7 @@ namespace NorvaDor.API
                 // the file being present. A failed write goes to errorFunction instead.
                 try
                 {
-                    System.IO.File.WriteAllBytes(savePath, www.downloadHandler.data);
+                    File.WriteAllBytes(savePath, www.downloadHandler.data);
                 }
                 catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
                 {
@@ -311,7 +311,7 @@ namespace NorvaDor.API
             text += "+" + userAPIToken;
             // With no parameters the text is "+token", and this leaves just the token.
             text = text.Substring(1, text.Length - 1);
-            System.Text.Encoding encoding = UTF8Encoding.UTF8;
+            Encoding encoding = Encoding.UTF8;
             // encodage public key
             byte[] bytes_publicKey = encoding.GetBytes(publicKey);
 
@@ -381,8 +381,7 @@ namespace NorvaDor.API
             }
             else if (parameters.GetType() == typeof(List<object>))
             {
-                List<object> objs = parameters as List<object>;
-                value += ExtractValuesForKey(objs.ToArray());
+                value += ExtractValuesForKey((parameters as List<object>).ToArray());
             }
             else if (parameters.GetType() == typeof(object[]))
             {
@@ -393,8 +392,7 @@ namespace NorvaDor.API
             }
             else if (parameters.GetType() == typeof(string))
             {
-                // Concatenation binds before "as", so this appends the string with its "+" prefix.
-                value += "+" + parameters as string;
+                value += "+" + parameters;
             }
             return value;
         }
