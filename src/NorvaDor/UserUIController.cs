@@ -222,16 +222,16 @@ namespace NorvaDor {
 
                 // Tab moves to the next field and Shift+Tab to the previous one. Neither wraps at
                 // the ends, and a selection outside the list is ignored.
-                int indexOf = fieldsForNavigation.FindIndex(temp => temp.GetInstanceID() == selectedObject.GetInstanceID());
-                if (indexOf == -1) return;
+                int index = fieldsForNavigation.FindIndex(field => field.GetInstanceID() == selectedObject.GetInstanceID());
+                if (index == -1) return;
 
                 if (Input.GetKey(KeyCode.LeftShift)) {
-                    if (indexOf != 0) {
-                        EventSystem.current.SetSelectedGameObject(fieldsForNavigation[indexOf - 1]);
+                    if (index != 0) {
+                        EventSystem.current.SetSelectedGameObject(fieldsForNavigation[index - 1]);
                     }
                 } else {
-                    if (indexOf + 1 != fieldsForNavigation.Count)
-                        EventSystem.current.SetSelectedGameObject(fieldsForNavigation[indexOf + 1]);
+                    if (index + 1 != fieldsForNavigation.Count)
+                        EventSystem.current.SetSelectedGameObject(fieldsForNavigation[index + 1]);
                 }
             }
 

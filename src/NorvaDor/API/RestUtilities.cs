@@ -96,9 +96,9 @@ namespace NorvaDor.API
             stringToList.Remove(idToRemove);
 
             string result = "";
-            foreach (string i in stringToList)
+            foreach (string id in stringToList)
             {
-                result += i + ",";
+                result += id + ",";
             }
             if (result.Length > 0)
                 result = result.Substring(0, result.Length - 1); // Enlève le dernier caractere
@@ -120,7 +120,7 @@ namespace NorvaDor.API
             }
             // Empty entries from stray or doubled commas are dropped before duplicates are
             // removed.
-            list.RemoveAll((temp) => { return temp.Length == 0; });
+            list.RemoveAll((id) => { return id.Length == 0; });
             // Distinct keeps the first appearance, so the order of first sight is preserved.
             list = list.Distinct().ToList();
             string result = "";
@@ -146,7 +146,7 @@ namespace NorvaDor.API
             {
                 list.AddRange(element.Split(','));
             }
-            list.RemoveAll((temp) => { return temp.Length == 0; });
+            list.RemoveAll((id) => { return id.Length == 0; });
             list = list.Distinct().ToList();
             int[] result = new int[list.Count];
             for (int i = 0; i < result.Length; i++)
@@ -162,16 +162,16 @@ namespace NorvaDor.API
         {
             if (json.Length == 0)
             {
-                Dictionary<string, string> temp = new Dictionary<string, string>();
-                temp.Add(key, value);
-                json = JsonConvert.SerializeObject(temp);
+                Dictionary<string, string> entries = new Dictionary<string, string>();
+                entries.Add(key, value);
+                json = JsonConvert.SerializeObject(entries);
             }
             else
             {
-                Dictionary<string, string> temp = JsonConvert.DeserializeObject<Dictionary<string, string>>(json);
+                Dictionary<string, string> entries = JsonConvert.DeserializeObject<Dictionary<string, string>>(json);
                 // A key already in the object gets the new value.
-                temp[key] = value;
-                json = JsonConvert.SerializeObject(temp);
+                entries[key] = value;
+                json = JsonConvert.SerializeObject(entries);
             }
             return json;
         }
@@ -184,25 +184,25 @@ namespace NorvaDor.API
             }
             else
             {
-                Dictionary<string, string> temp = JsonConvert.DeserializeObject<Dictionary<string, string>>(json);
+                Dictionary<string, string> entries = JsonConvert.DeserializeObject<Dictionary<string, string>>(json);
                 // Removing an absent key is ignored.
-                temp.Remove(key);
-                json = JsonConvert.SerializeObject(temp);
+                entries.Remove(key);
+                json = JsonConvert.SerializeObject(entries);
             }
             return json;
         }
 
         public static int[] FromStringArrayInt(string ids)
         {
-            List<int> temp = new List<int>();
-            foreach (var item in ids.Split(','))
+            List<int> result = new List<int>();
+            foreach (var id in ids.Split(','))
             {
-                if (item.Length > 0)
+                if (id.Length > 0)
                 {
-                    temp.Add(int.Parse(item));
+                    result.Add(int.Parse(id));
                 }
             }
-            return temp.ToArray();
+            return result.ToArray();
         }
         #endregion
     }
